@@ -227,6 +227,27 @@ namespace DrataVan
         }
 
         /// <summary>
+        /// Total physical memory in GB, rounded as GetHardwareInfo rounds it; 0 when the memory
+        /// status call fails, which callers take as unknown.
+        /// </summary>
+        public static double GetTotalPhysicalMemoryGb()
+        {
+            try
+            {
+                var memStatus = new MEMORYSTATUSEX();
+                if (GlobalMemoryStatusEx(memStatus) && memStatus.ullTotalPhys > 0)
+                {
+                    return Math.Round(memStatus.ullTotalPhys / (1024.0 * 1024.0 * 1024.0), 1);
+                }
+            }
+            catch
+            {
+                // Ignore
+            }
+            return 0;
+        }
+
+        /// <summary>
         /// Returns false for an empty or missing path or on any registry error, and true whenever
         /// the key could be opened, even if both values already held the preference.
         /// </summary>

@@ -153,6 +153,7 @@ namespace DrataVan
                 {
                     await Task.Delay(1200);
                     await _syncEngine.PreSyncBackgroundAsync("https://launcher-portal.example/launcher/modpack/manifest.json");
+                    await _launcherEngine.PreWarmGameFilesAsync();
                 });
             }
             catch (Exception ex)
@@ -380,12 +381,12 @@ namespace DrataVan
                                     string json = await client.GetStringAsync(url);
                                     var manifest = JObject.Parse(json);
                                     string serverVer = manifest["version"]?.ToString() ?? "1.2.0";
-                                    SendResponse(id, new { version = serverVer });
+                                    Dispatcher.Invoke(() => SendResponse(id, new { version = serverVer }));
                                 }
                             }
                             catch
                             {
-                                SendResponse(id, new { version = "1.2.0" });
+                                Dispatcher.Invoke(() => SendResponse(id, new { version = "1.2.0" }));
                             }
                         });
                         break;
@@ -455,7 +456,7 @@ namespace DrataVan
                 await _syncEngine.SyncAsync(manifestUrl, progress =>
                 {
                     Dispatcher.BeginInvoke(new Action(() => SendWebEvent("sync-progress", progress)));
-                }, targetPercent: 25);
+                }, completePercent: 25);
 
                 SendWebEvent("sync-progress", new SyncProgressData { Step = "launching", Message = "Java 21 ve kütüphaneler hazırlanıyor...", Percent = 28 });
 
@@ -637,7 +638,7 @@ namespace DrataVan
                 await _syncEngine.SyncAsync(manifestUrl, progress =>
                 {
                     Dispatcher.BeginInvoke(new Action(() => SendWebEvent("sync-progress", progress)));
-                }, targetPercent: 100);
+                }, completePercent: 100);
 
                 SendWebEvent("sync-progress", new SyncProgressData { Step = "assets", Message = "Minecraft kütüphaneleri ve varlıkları kontrol ediliyor...", Percent = 70 });
                 await _launcherEngine.PrepareGameFilesAsync((msg, pct) =>

@@ -21,6 +21,16 @@ namespace DrataVan
         public string Sha1 { get; set; } = "";
     }
 
+    public class SyncProgressData
+    {
+        [JsonProperty("step")]           public string Step           { get; set; } = "";
+        [JsonProperty("message")]        public string Message        { get; set; } = "";
+        [JsonProperty("percent")]        public int    Percent        { get; set; }
+        [JsonProperty("fileName")]       public string FileName       { get; set; }
+        [JsonProperty("fileDownloaded")] public long   FileDownloaded { get; set; }
+        [JsonProperty("fileTotal")]      public long   FileTotal      { get; set; }
+    }
+
     public class SyncEngine
     {
         private readonly string _gameDir;
