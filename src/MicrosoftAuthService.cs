@@ -232,14 +232,10 @@ namespace DrataVan
                         throw new Exception("Bu Microsoft hesabı bir çocuk hesabı olarak kayıtlı. Bir aile grubuna eklenmeli veya ebeveyn onayı verilmelidir.");
                     }
                 }
-                catch (Exception ex) when (ex.Message.Contains("Xbox"))
-                {
-                    throw;
-                }
-                catch { }
+                catch (JsonReaderException) { }
 
                 // This is reached for unlisted XErr values, a missing XErr and unparsable bodies
-                // alike.
+                // alike; the readable messages above leave the method as they are.
                 throw new Exception($"Xbox XSTS yetkilendirmesi başarısız ({res.StatusCode}): {resBody}");
             }
 
