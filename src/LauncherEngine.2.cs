@@ -1037,6 +1037,7 @@ namespace DrataVan
                         catch (Exception dlEx)
                         {
                             Console.WriteLine($"[LauncherEngine] Library download error ({Path.GetFileName(item.path)}): " + dlEx.Message);
+                            throw;
                         }
                         finally
                         {

@@ -1480,6 +1480,7 @@ namespace DrataVan
                     catch (Exception ex)
                     {
                         Console.WriteLine("[LauncherEngine] Library download error (" + Path.GetFileName(item.LocalPath) + "): " + ex.Message);
+                        throw;
                     }
                     finally
                     {

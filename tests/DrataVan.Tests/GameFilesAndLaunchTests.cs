@@ -24,12 +24,29 @@ namespace DrataVan.Tests
 
             Assert.Equal("loader", File.ReadAllText(GameSetup.LoaderJar(game)));
             Assert.Equal("good", File.ReadAllText(GameSetup.GoodJar(game)));
-            Assert.False(File.Exists(GameSetup.BadJar(game)));
             Assert.DoesNotContain(portal.Served, path => path.Contains("mac-only"));
             string index = Path.Combine(game, "assets", "indexes", "1.21.1.json");
             Assert.Equal($"{new FileInfo(index).Length}:1", File.ReadAllText(Path.Combine(game, "assets", ".verified_1.21.1")));
             Assert.True(engine.AreCoreGameFilesVerified());
             Assert.Equal(100, percents.Last());
+        }
+
+        [Fact]
+        public async Task ALibraryFailingItsChecksumStopsPrepareAndLaunch()
+        {
+            using var portal = new PortalStub(TestFolder.Create());
+            string game = GameSetup.Create(portal, badLibrary: true);
+            var engine = new LauncherEngine(game);
+            var percents = new List<int>();
+
+            var error = await Assert.ThrowsAsync<IOException>(() => engine.PrepareGameFilesAsync((message, percent) => percents.Add(percent)));
+            Assert.Equal("Kütüphane dosyasının doğrulaması başarısız.", error.Message);
+            Assert.DoesNotContain(100, percents);
+            Assert.False(File.Exists(GameSetup.BadJar(game)));
+
+            var options = new LaunchOptions { Account = new AuthManager(game).LoginOffline("Ash"), ServerHost = "127.0.0.1" };
+            await Assert.ThrowsAsync<IOException>(() => engine.LaunchAsync(options, Array.Empty<string>()));
+            Assert.False(File.Exists(Path.Combine(game, "launch_args.txt")));
         }
 
         [Fact]
@@ -100,7 +117,6 @@ namespace DrataVan.Tests
             Assert.Contains("-Xmx4G", args);
             var classpath = args[Array.IndexOf(args, "-cp") + 1].Split(';');
             Assert.Contains(GameSetup.GoodJar(game), classpath);
-            Assert.DoesNotContain(GameSetup.BadJar(game), classpath);
             Assert.Equal("Ash", args[Array.IndexOf(args, "--username") + 1]);
             Assert.Equal("127.0.0.1:25565", args[Array.IndexOf(args, "--quickPlayMultiplayer") + 1]);
             var session = JObject.Parse(File.ReadAllText(Path.Combine(game, "talnobex_session.json")));

@@ -30,8 +30,8 @@ namespace DrataVan.Tests
 
     /// <summary>
     /// A game folder holding the fabric profile, whose libraries the portal stand-in serves (one
-    /// with a wrong sha1, one for another OS), an asset index whose object is present, and the
-    /// stand-in java under runtime/java21/bin.
+    /// for another OS, and on request one with a wrong sha1), an asset index whose object is
+    /// present, and the stand-in java under runtime/java21/bin.
     /// </summary>
     internal static class GameSetup
     {
@@ -41,7 +41,7 @@ namespace DrataVan.Tests
         public static string GoodJar(string game) => Path.Combine(game, "libraries", "org", "example", "good", "1.0", "good-1.0.jar");
         public static string BadJar(string game) => Path.Combine(game, "libraries", "org", "example", "bad", "1.0", "bad-1.0.jar");
 
-        public static string Create(PortalStub portal)
+        public static string Create(PortalStub portal, bool badLibrary = false)
         {
             string game = TestFolder.Create();
             TestFolder.Write(portal.Root, "maven/net/fabricmc/fabric-loader/0.20.1/fabric-loader-0.20.1.jar", "loader");
@@ -50,13 +50,14 @@ namespace DrataVan.Tests
             var libraries = new JArray(
                 new JObject { ["name"] = "net.fabricmc:fabric-loader:0.20.1", ["url"] = portal.Url("maven/") },
                 Artifact("org/example/good/1.0/good-1.0.jar", portal.Url("libs/good.jar"), TestFolder.Sha1("good")),
-                Artifact("org/example/bad/1.0/bad-1.0.jar", portal.Url("libs/bad.jar"), TestFolder.Sha1("not bad")),
                 new JObject
                 {
                     ["name"] = "org.example:mac-only:1.0",
                     ["url"] = portal.Url("maven/"),
                     ["rules"] = new JArray(new JObject { ["action"] = "allow", ["os"] = new JObject { ["name"] = "osx" } })
                 });
+            if (badLibrary)
+                libraries.Add(Artifact("org/example/bad/1.0/bad-1.0.jar", portal.Url("libs/bad.jar"), TestFolder.Sha1("not bad")));
             var profile = new JObject
             {
                 ["id"] = Custom,
