@@ -702,7 +702,7 @@ namespace DrataVan
             
             foreach (var path in possiblePaths)
             {
-                if (!string.IsNullOrEmpty(path) && File.Exists(path))
+                if (!string.IsNullOrEmpty(path) && File.Exists(path) && FileVersionInfo.GetVersionInfo(path).ProductMajorPart == 21)
                 {
                     return path;
                 }

@@ -868,7 +868,7 @@ namespace DrataVan
 
             foreach (var path in candidates)
             {
-                if (!string.IsNullOrEmpty(path) && File.Exists(path)) return path;
+                if (!string.IsNullOrEmpty(path) && File.Exists(path) && FileVersionInfo.GetVersionInfo(path).ProductMajorPart == 21) return path;
             }
             return null;
         }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading.Tasks;
 using DrataVan.Stubs;
 using Newtonsoft.Json.Linq;
@@ -58,6 +59,26 @@ namespace DrataVan.Tests
             Assert.Equal("Java 21", info.JavaRuntime);
             Assert.EndsWith(Environment.Is64BitOperatingSystem ? "(64-bit)" : "(32-bit)", info.OsName);
             Assert.Equal(0, HardwareOptimizer.GetTotalPhysicalMemoryGb());
+        }
+
+        [Fact]
+        public void AJavaHomeThatIsNotJava21IsPassedOver()
+        {
+            // The stand-in java carries no version resource, so it does not read as Java 21.
+            string home = TestFolder.Create();
+            string java = Path.Combine(home, "bin", "javaw.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(java));
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "javaw.exe"), java);
+            string before = Environment.GetEnvironmentVariable("JAVA_HOME");
+            Environment.SetEnvironmentVariable("JAVA_HOME", home);
+            try
+            {
+                Assert.Null(LauncherEngine.FindJavaExecutable());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("JAVA_HOME", before);
+            }
         }
     }
 }
