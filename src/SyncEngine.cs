@@ -416,7 +416,8 @@ namespace DrataVan
 
                         await DownloadFileWithRetryAsync(downloadUrl, localPath, onFileProgress);
 
-                        // Verify downloaded file SHA1, retry download once if it failed
+                        // Verify downloaded file SHA1, retry download once if it failed; a retry
+                        // that still fails fails the sync
                         if (!string.IsNullOrEmpty(fileInfo.Sha1))
                         {
                             var actualHash = CalculateSha1(localPath);
@@ -425,6 +426,8 @@ namespace DrataVan
                                 var sep = downloadUrl.Contains("?") ? "&" : "?";
                                 var freshUrl = $"{downloadUrl}{sep}cb={DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}";
                                 await DownloadFileWithRetryAsync(freshUrl, localPath, (_, _) => { });
+                                if (!string.Equals(CalculateSha1(localPath), fileInfo.Sha1, StringComparison.OrdinalIgnoreCase))
+                                    throw new Exception($"Dosya doğrulanamadı ({fileName}): SHA1 uyuşmuyor.");
                             }
                         }
 

@@ -100,6 +100,27 @@ namespace DrataVan.Tests
         }
 
         [Fact]
+        public async Task ADownloadStillFailingItsHashFailsTheSyncAndIsRepairedLater()
+        {
+            using var portal = new PortalStub(TestFolder.Create());
+            TestFolder.Write(portal.Root, "mods/a.jar", "bad a");
+            var files = new JArray(new JObject { ["path"] = "mods/a.jar", ["size"] = 5, ["sha1"] = TestFolder.Sha1("new a"), ["url"] = portal.Url("mods/a.jar") });
+            TestFolder.Write(portal.Root, "launcher/modpack/manifest.json", new JObject { ["files"] = files }.ToString());
+            string manifestUrl = portal.Url("launcher/modpack/manifest.json");
+            string game = TestFolder.Create();
+            var progress = new List<SyncProgressData>();
+            var sync = new SyncEngine(game);
+
+            var error = await Assert.ThrowsAsync<System.Exception>(() => sync.SyncAsync(manifestUrl, progress.Add));
+            Assert.StartsWith("Dosya doğrulanamadı (a.jar)", error.Message);
+            Assert.DoesNotContain(progress, p => p.Step == "complete");
+
+            TestFolder.Write(portal.Root, "mods/a.jar", "new a");
+            await sync.SyncAsync(manifestUrl, progress.Add);
+            Assert.Equal("new a", File.ReadAllText(Path.Combine(game, "mods", "a.jar")));
+        }
+
+        [Fact]
         public async Task UnreachableManifestEndsInOfflineMode()
         {
             using var portal = new PortalStub(TestFolder.Create());
