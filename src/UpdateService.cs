@@ -134,13 +134,15 @@ namespace DrataVan
                 var batContent = $@"@echo off
 chcp 65001 >nul
 timeout /t 1 /nobreak >nul
+set tries=0
 :retry
-del ""{currentExe}"" >nul 2>&1
-if exist ""{currentExe}"" (
-    timeout /t 1 /nobreak >nul
-    goto retry
-)
 move /y ""{_downloadedUpdateFile}"" ""{currentExe}"" >nul 2>&1
+if not exist ""{_downloadedUpdateFile}"" goto run
+set /a tries+=1
+if %tries% geq 30 goto run
+timeout /t 1 /nobreak >nul
+goto retry
+:run
 start """" ""{currentExe}""
 del ""%~f0""
 ";
