@@ -638,14 +638,14 @@ namespace DrataVan
                 await _syncEngine.SyncAsync(manifestUrl, progress =>
                 {
                     Dispatcher.BeginInvoke(new Action(() => SendWebEvent("sync-progress", progress)));
-                }, completePercent: 100);
+                }, completePercent: 70);
 
                 SendWebEvent("sync-progress", new SyncProgressData { Step = "assets", Message = "Minecraft kütüphaneleri ve varlıkları kontrol ediliyor...", Percent = 70 });
                 await _launcherEngine.PrepareGameFilesAsync((msg, pct) =>
                 {
                     Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        SendWebEvent("sync-progress", new SyncProgressData { Step = "assets", Message = msg, Percent = pct });
+                        SendWebEvent("sync-progress", new SyncProgressData { Step = "assets", Message = msg, Percent = 70 + pct * 30 / 100 });
                     }));
                 });
                 
