@@ -60,6 +60,7 @@ namespace DrataVan
                     // Throws on timeout or when the pipe does not exist, which moves on to the
                     // next number; the loop stops at the first success.
                     pipe.Connect(500);
+                    _pipe?.Dispose();
                     _pipe = pipe;
                     _isConnected = true;
 
