@@ -320,7 +320,7 @@ namespace DrataVan
                     content = SetOptionValue(content, "key_key.saveToolbarActivator", "key.keyboard.unknown");
 
                     content = SetOptionValue(content, "key_key.voice_chat", "key.keyboard.v");
-                    content = SetOptionValue(content, "key_key.voice_chat_settings", "key.keyboard.v");
+                    content = SetOptionValue(content, "key_key.voice_chat_settings", "key.keyboard.unknown");
                     content = SetOptionValue(content, "key_key.mute_microphone", "key.keyboard.unknown");
                     content = SetOptionValue(content, "key_key.disable_voice_chat", "key.keyboard.unknown");
                     content = SetOptionValue(content, "key_key.voice_chat_group", "key.keyboard.unknown");
