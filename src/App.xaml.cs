@@ -25,7 +25,7 @@ namespace DrataVan
             {
                 // The flags are OR-ed into the current value, so protocols already enabled stay
                 // enabled; any exception is swallowed so startup never stops here.
-                System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             }
             catch { }
 

@@ -392,7 +392,7 @@ namespace DrataVan
                         break;
 
                     case "mods-clean":
-                        var fileList = payload?["mods"]?.ToObject<System.Collections.Generic.List<string>>() ?? new System.Collections.Generic.List<string>();
+                        var fileList = payload?["mods"]?.ToObject<List<string>>() ?? new List<string>();
                         int count = ModpackAuditor.CleanForeignMods(_gameDir, fileList);
                         SendResponse(id, new { cleaned = count });
                         break;
@@ -711,7 +711,7 @@ namespace DrataVan
             }
         }
 
-        private async System.Threading.Tasks.Task HandleMclogsUploadAsync(int? id, JToken payload)
+        private async Task HandleMclogsUploadAsync(int? id, JToken payload)
         {
             try
             {
@@ -727,7 +727,7 @@ namespace DrataVan
                     client.Timeout = TimeSpan.FromSeconds(15);
                     var formData = new System.Net.Http.FormUrlEncodedContent(new[]
                     {
-                        new System.Collections.Generic.KeyValuePair<string, string>("content", content)
+                        new KeyValuePair<string, string>("content", content)
                     });
 
                     var response = await client.PostAsync("https://api.mclo.gs/1/log", formData);
