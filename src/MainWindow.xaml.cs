@@ -200,9 +200,9 @@ namespace DrataVan
                         break;
 
                     case "open-external":
-                        string ext = (string)payload?["url"];
-                        if (!string.IsNullOrEmpty(ext)
-                            && Uri.TryCreate(ext, UriKind.Absolute, out Uri extUri)
+                        string externalUrl = (string)payload?["url"];
+                        if (!string.IsNullOrEmpty(externalUrl)
+                            && Uri.TryCreate(externalUrl, UriKind.Absolute, out Uri extUri)
                             && (extUri.Scheme == Uri.UriSchemeHttp || extUri.Scheme == Uri.UriSchemeHttps))
                         {
                             Process.Start(new ProcessStartInfo(extUri.AbsoluteUri) { UseShellExecute = true });
