@@ -147,7 +147,7 @@ namespace DrataVan
             string mcVersion = options.Version ?? "1.21.1";
             string customVersion = options.Custom ?? "fabric-loader-0.20.1-1.21.1";
 
-            var sw = System.Diagnostics.Stopwatch.StartNew();
+            var sw = Stopwatch.StartNew();
             string sessionToken = $"PKB-{options.Account.Username}-{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}-{Guid.NewGuid().ToString("N").Substring(0, 8)}";
 
             if (_prepareLock.CurrentCount == 0)
@@ -253,7 +253,7 @@ namespace DrataVan
             // Application Class-Data Sharing. Prefer the immutable archive from a
             // previous exact classpath/Java identity; fall back to the training
             // phase only when a fresh archive is due and no other session owns it.
-            LauncherEngine.AppCdsSessionContext appCdsContext =
+            AppCdsSessionContext appCdsContext =
                 ConfigureAppCds(argsBuilder, javaPath, classpaths);
             argsBuilder.Append("-Dfml.ignorePatchDiscrepancies=true ");
             argsBuilder.Append("-Dfml.ignoreInvalidMinecraftCertificates=true ");
@@ -279,7 +279,7 @@ namespace DrataVan
             argsBuilder.Append("--username \"" + ArgSafe(options.Account.Username) + "\" ");
             argsBuilder.Append("--uuid \"" + ArgSafe(options.Account.Uuid) + "\" ");
             argsBuilder.Append("--accessToken \"" + ArgSafe(options.Account.AccessToken) + "\" ");
-            argsBuilder.Append($"--userType mojang ");
+            argsBuilder.Append("--userType mojang ");
             argsBuilder.Append("--versionType release");
 
             // Quick Play Multiplayer
@@ -955,7 +955,7 @@ namespace DrataVan
         // ==========================================================
         // APPLICATION CLASS-DATA SHARING (AppCDS) — startup speed
         // ==========================================================
-        private LauncherEngine.AppCdsSessionContext ConfigureAppCds(
+        private AppCdsSessionContext ConfigureAppCds(
             StringBuilder args,
             string javaPath,
             IReadOnlyList<string> classpaths)
@@ -1039,7 +1039,7 @@ namespace DrataVan
                     Console.WriteLine(
                         "[LauncherEngine] AppCDS one-time training archive " +
                         "scheduled: " + Path.GetFileName(archivePath));
-                    return new LauncherEngine.AppCdsSessionContext
+                    return new AppCdsSessionContext
                     {
                         CdsDir = cdsDir,
                         ArchivePath = archivePath,
@@ -1057,7 +1057,7 @@ namespace DrataVan
         }
 
         private static void FinalizeAppCdsArchive(
-            LauncherEngine.AppCdsSessionContext ctx,
+            AppCdsSessionContext ctx,
             int exitCode)
         {
             if (ctx == null)
@@ -1224,7 +1224,7 @@ namespace DrataVan
                 string hash = entry.Value["hash"]?.ToString();
                 long? expectedSize =
                     entry.Value["size"] == null
-                        ? (long?)null
+                        ? null
                         : entry.Value["size"].Value<long>();
                 if (hash == null ||
                     !Regex.IsMatch(hash, "^[a-f0-9]{40}$") ||
@@ -1325,7 +1325,7 @@ namespace DrataVan
 
             try
             {
-                using var timeout = new System.Threading.CancellationTokenSource(
+                using var timeout = new CancellationTokenSource(
                     TimeSpan.FromSeconds(20));
                 using HttpResponseMessage response = await _httpClient.GetAsync(
                     objectUrl,
