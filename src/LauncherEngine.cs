@@ -195,7 +195,7 @@ namespace DrataVan
                 ApplyHardwareOptimizations(managedResourcePacks);
                 long tOpts = sw.ElapsedMilliseconds;
 
-                // 4. Resolve classpaths and download missing client/library files
+                // 5. Resolve classpaths and download missing client/library files
                 string customVersionDir = Path.Combine(_gameDir, "versions", customVersion);
                 string customVersionJsonPath = Path.Combine(customVersionDir, customVersion + ".json");
                 profileJson = JObject.Parse(File.ReadAllText(customVersionJsonPath, Encoding.UTF8));
@@ -204,7 +204,7 @@ namespace DrataVan
                 classpaths = await EnsureLibrariesAsync(profileJson["libraries"] as JArray, librariesDir);
                 long tLibs = sw.ElapsedMilliseconds;
 
-                // 5. Resolve and download missing Minecraft assets.
+                // 6. Resolve and download missing Minecraft assets.
                 LaunchEvent?.Invoke("status", "Minecraft sesleri ve oyun varlıkları kontrol ediliyor...");
                 int failedAssetCount = await EnsureAssetsAsync(profileJson, mcVersion);
                 long tAssets = sw.ElapsedMilliseconds;
@@ -231,7 +231,7 @@ namespace DrataVan
                 _prepareLock.Release();
             }
 
-            // 5. Build JVM Launch Command
+            // 7. Build JVM Launch Command
             string mainClass = profileJson["mainClass"]?.ToString() ?? "net.fabricmc.loader.impl.launch.knot.KnotClient";
 
             StringBuilder argsBuilder = new StringBuilder();
