@@ -1176,11 +1176,11 @@ namespace DrataVan
             else
             {
                 // Fall back to an index stored under the asset index id, or download it.
-                string markerIndexPath = Path.Combine(indexDir, indexId + ".json");
+                string indexIdPath = Path.Combine(indexDir, indexId + ".json");
                 string indexRaw;
-                if (File.Exists(markerIndexPath))
+                if (File.Exists(indexIdPath))
                 {
-                    indexRaw = File.ReadAllText(markerIndexPath, Encoding.UTF8);
+                    indexRaw = File.ReadAllText(indexIdPath, Encoding.UTF8);
                 }
                 else if (!string.IsNullOrEmpty(assetIndexToken?["url"]?.ToString()))
                 {
