@@ -204,7 +204,7 @@ namespace DrataVan
                 bool cacheChanged = false;
                 List<ManifestFile> filesToDownload = new List<ManifestFile>();
 
-                var externalListOnlyFiles = new List<(ManifestFile file, string normalizedPath, string targetPath, FileInfo info)>();
+                var filesToHash = new List<(ManifestFile file, string normalizedPath, string targetPath, FileInfo info)>();
                 foreach (var file in manifest.Files)
                 {
                     var normalizedPath = file.Path.Replace('\\', '/');
@@ -260,16 +260,16 @@ namespace DrataVan
                     }
 
                     // Cache miss: Mark it for hashing
-                    externalListOnlyFiles.Add((file, normalizedPath, targetPath, info));
+                    filesToHash.Add((file, normalizedPath, targetPath, info));
                 }
 
                 // 3. Concurrently hash and verify the remaining files list
-                if (externalListOnlyFiles.Count > 0)
+                if (filesToHash.Count > 0)
                 {
                     var hashedResults = new ConcurrentBag<(ManifestFile file, string normalizedPath, FileInfo info, string? actualSha1)>();
                     var opts = new ParallelOptions { MaxDegreeOfParallelism = Math.Min(4, Math.Max(1, Environment.ProcessorCount)) };
 
-                    Parallel.ForEach(externalListOnlyFiles, opts, item =>
+                    Parallel.ForEach(filesToHash, opts, item =>
                     {
                         var hash = CalculateSha1(item.targetPath);
                         hashedResults.Add((item.file, item.normalizedPath, item.info, hash));
@@ -362,20 +362,20 @@ namespace DrataVan
                 int maxConcurrency = Math.Min(8, Math.Max(2, Environment.ProcessorCount));
                 using var semaphore = new SemaphoreSlim(maxConcurrency);
 
-                var tasks = filesToDownload.Select(async (fileInfo) =>
+                var tasks = filesToDownload.Select(async (file) =>
                 {
                     await semaphore.WaitAsync();
                     try
                     {
-                        var localPath = Path.Combine(_gameDir, fileInfo.Path.Replace('/', Path.DirectorySeparatorChar));
-                        var fileName = Path.GetFileName(fileInfo.Path);
+                        var localPath = Path.Combine(_gameDir, file.Path.Replace('/', Path.DirectorySeparatorChar));
+                        var fileName = Path.GetFileName(file.Path);
                         long lastReportedFileBytes = 0;
                         
                         // Append version param to bust caches
-                        string downloadUrl = fileInfo.Url;
-                        if (!string.IsNullOrEmpty(fileInfo.Sha1) && !downloadUrl.Contains("?"))
+                        string downloadUrl = file.Url;
+                        if (!string.IsNullOrEmpty(file.Sha1) && !downloadUrl.Contains("?"))
                         {
-                            var cacheTag = fileInfo.Sha1.Length > 12 ? fileInfo.Sha1.Substring(0, 12) : fileInfo.Sha1;
+                            var cacheTag = file.Sha1.Length > 12 ? file.Sha1.Substring(0, 12) : file.Sha1;
                             downloadUrl += $"?v={cacheTag}";
                         }
 
@@ -418,15 +418,15 @@ namespace DrataVan
 
                         // Verify downloaded file SHA1, retry download once if it failed; a retry
                         // that still fails fails the sync
-                        if (!string.IsNullOrEmpty(fileInfo.Sha1))
+                        if (!string.IsNullOrEmpty(file.Sha1))
                         {
                             var actualHash = CalculateSha1(localPath);
-                            if (!string.Equals(actualHash, fileInfo.Sha1, StringComparison.OrdinalIgnoreCase))
+                            if (!string.Equals(actualHash, file.Sha1, StringComparison.OrdinalIgnoreCase))
                             {
                                 var sep = downloadUrl.Contains("?") ? "&" : "?";
                                 var freshUrl = $"{downloadUrl}{sep}cb={DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}";
                                 await DownloadFileWithRetryAsync(freshUrl, localPath, (_, _) => { });
-                                if (!string.Equals(CalculateSha1(localPath), fileInfo.Sha1, StringComparison.OrdinalIgnoreCase))
+                                if (!string.Equals(CalculateSha1(localPath), file.Sha1, StringComparison.OrdinalIgnoreCase))
                                     throw new Exception($"Dosya doğrulanamadı ({fileName}): SHA1 uyuşmuyor.");
                             }
                         }
