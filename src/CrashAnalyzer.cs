@@ -86,18 +86,18 @@ namespace DrataVan
             {
                 // Reached only when neither earlier source produced text; matching files are
                 // searched directly in the game folder and not in its subfolders.
-                var jvmCrashFiles = new DirectoryInfo(gameDir)
+                var latestJvmCrash = new DirectoryInfo(gameDir)
                     .GetFiles("hs_err_pid*.log")
                     .OrderByDescending(f => f.LastWriteTimeUtc)
                     .FirstOrDefault();
 
-                if (jvmCrashFiles != null)
+                if (latestJvmCrash != null)
                 {
-                    var content = ReadFileSafe(jvmCrashFiles.FullName, 150);
+                    var content = ReadFileSafe(latestJvmCrash.FullName, 150);
                     if (!string.IsNullOrWhiteSpace(content))
                     {
                         logContent = content;
-                        sourceFile = jvmCrashFiles.Name;
+                        sourceFile = latestJvmCrash.Name;
                     }
                 }
             }
