@@ -108,7 +108,7 @@ namespace DrataVan
             }
 
             // GPU via Registry first (instant)
-            var gpuListReg = new List<string>();
+            var gpuNames = new List<string>();
             try
             {
                 using (var key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}"))
@@ -128,7 +128,7 @@ namespace DrataVan
                                     // substring checks, applied the same way in the WMI fallback.
                                     if (!string.IsNullOrEmpty(desc) && !desc.Contains("Virtual") && !desc.Contains("Miracast"))
                                     {
-                                        gpuListReg.Add(desc);
+                                        gpuNames.Add(desc);
                                     }
                                 }
                             }
@@ -138,7 +138,7 @@ namespace DrataVan
             }
             catch { }
 
-            if (gpuListReg.Count == 0)
+            if (gpuNames.Count == 0)
             {
                 // Fallback to WMI if registry returned nothing
                 try
@@ -150,7 +150,7 @@ namespace DrataVan
                             var name = obj["Name"]?.ToString();
                             if (!string.IsNullOrEmpty(name) && !name.Contains("Virtual") && !name.Contains("Miracast"))
                             {
-                                gpuListReg.Add(name);
+                                gpuNames.Add(name);
                             }
                         }
                     }
@@ -161,17 +161,17 @@ namespace DrataVan
             // The first name, in registry or WMI order, that contains any vendor keyword (ignoring
             // case) wins; if none matches, the first listed adapter is used, and with no adapters
             // the default name stays.
-            if (gpuListReg.Count > 0)
+            if (gpuNames.Count > 0)
             {
                 // Prioritize NVIDIA / AMD / RTX / GTX
-                var preferred = gpuListReg.Find(g => 
+                var preferred = gpuNames.Find(g => 
                     g.IndexOf("NVIDIA", StringComparison.OrdinalIgnoreCase) >= 0 || 
                     g.IndexOf("Radeon", StringComparison.OrdinalIgnoreCase) >= 0 || 
                     g.IndexOf("GeForce", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     g.IndexOf("RTX", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     g.IndexOf("GTX", StringComparison.OrdinalIgnoreCase) >= 0);
 
-                info.GpuName = preferred ?? gpuListReg[0];
+                info.GpuName = preferred ?? gpuNames[0];
             }
 
             // 2. Read Total RAM
@@ -277,7 +277,7 @@ namespace DrataVan
                         }
 
                         // 2. Force for java.exe in the same folder as well
-                        var javaExePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(javawPath) ?? "", "java.exe");
+                        var javaExePath = Path.Combine(Path.GetDirectoryName(javawPath) ?? "", "java.exe");
                         // The java.exe next to javaw.exe gets the same preference only if that
                         // file exists.
                         if (File.Exists(javaExePath))
